@@ -137,7 +137,7 @@ namespace BrataTra
       try
       {
         var r = await Task.Run(() => new ApiClient(url, "").Post<EnrollmentResponse>(
-          "/api/client-enrollment/" + Uri.EscapeDataString(id) + "/poll", new { secret }));
+          "/api/client-enrollment/" + Uri.EscapeDataString(id) + "/poll", new { pollSecret = secret }));
         if (IsDisposed || g != generation) return;
         if (r.rejected) { timer.Stop(); authorization.Text = "后台已拒绝本次申请"; Note("请核对门店，必要时点击重新获取授权。", true); return; }
         if (r.approved)
