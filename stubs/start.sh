@@ -11,8 +11,8 @@ mkdir -p "$HOME/.mono/registry/CurrentUser/control panel/desktop"
 if [ ! -f "$here/localhost.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
     -keyout "$here/localhost.key" -out "$here/localhost.pem" 2>/dev/null
-  cert-sync --user "$here/localhost.pem" >/dev/null
 fi
+cert-sync --user "$here/localhost.pem" >/dev/null
 pkill -f "server.py $port " || true
 nohup python3 "$here/server.py" "$port" "$here/localhost.pem" "$here/localhost.key" >"$here/server.log" 2>&1 &
 for i in $(seq 50); do
