@@ -12,6 +12,8 @@ if [ ! -f "$here/localhost.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
     -keyout "$here/localhost.key" -out "$here/localhost.pem" 2>/dev/null
 fi
+# Mono's store keeps one certificate a subject: drop an older localhost one before trusting this one.
+rm -f "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -noout -subject_hash -in "$here/localhost.pem").0"
 cert-sync --user "$here/localhost.pem" >/dev/null
 pkill -f "server.py $port " || true
 nohup python3 "$here/server.py" "$port" "$here/localhost.pem" "$here/localhost.key" >"$here/server.log" 2>&1 &
