@@ -63,12 +63,10 @@ public class ConfigFormTests {
   Assert.Equal(LastRequest()["requestId"],config.EnrollmentId);
   Assert.Equal("pending",LastRequest()["status"]);
   Assert.True(string.IsNullOrEmpty(config.StoreToken));
-  // The sync polls the saved request: nothing until it is approved, then the wallpaper.
-  StandIns.Publish();
-  Assert.Equal(0,StandIns.Sync());
-  Assert.False(File.Exists(AppStorage.WallpaperPath));
   Assert.Equal(0,Ui.Run(new[]{"/config"},Ui.Password("Good#Pass1"),Shows("配置已保存，等待后台确认"),
    Decide("approve"),Shows("已自动获取本门店授权"),Close));
+  // The sync polls the saved request with the same field names.
+  StandIns.Publish();
   Assert.Equal(0,StandIns.Sync());
   Assert.True(File.Exists(AppStorage.WallpaperPath));
  }

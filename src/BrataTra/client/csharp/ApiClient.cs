@@ -7,17 +7,18 @@ using System.Web.Script.Serialization;
 namespace BrataTra {
  // JSON over HTTP(S) to the central server and the store relay.
  public sealed class ApiClient {
-  readonly string serverUrl, token;
+  readonly Uri server;
+  readonly string token;
 
   public ApiClient(string serverUrl,string token) {
-   this.serverUrl=serverUrl.TrimEnd('/');
+   server=new Uri(serverUrl);
    this.token=token;
   }
 
-  public T Get<T>(string path) { return Send<T>("GET",new Uri(new Uri(serverUrl),path),token,null); }
-  public T Post<T>(string path,object body) { return Send<T>("POST",new Uri(new Uri(serverUrl),path),token,body); }
+  public T Get<T>(string path) { return Send<T>("GET",new Uri(server,path),token,null); }
+  public T Post<T>(string path,object body) { return Send<T>("POST",new Uri(server,path),token,body); }
   public void Download(string url,long storeId,string file) {
-   var request=Open("GET",new Uri(new Uri(serverUrl),url),token);
+   var request=Open("GET",new Uri(server,url),token);
    request.Headers["X-Store-Id"]=storeId.ToString();
    Fetch(request,file);
   }
