@@ -60,7 +60,7 @@ namespace BrataTra {
    if (latest.wallpaper==null) {
     payload.status="no_update";
     payload.currentWallpaperFilename=state.CurrentWallpaperFilename;
-    payload.wallpaperId=latest.wallpaper==null?null:(long?)latest.wallpaper.id;
+    payload.wallpaperId=null;
     api.Post<GenericResponse>("/api/client/report",payload);
     state.LastSyncTime=DateTime.Now;
     state.LastSyncResult="no_update";
